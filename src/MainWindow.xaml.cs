@@ -44,7 +44,7 @@ namespace PatentWaiter
 		{
 			Application.Current.Resources["AppName"] = "Patent Waiter";
 			Title = "Patent Waiter";
-			VersionText.Text = $"{global::PatentWaiter.Properties.Settings.Default.Name} ver. {global::PatentWaiter.Properties.Settings.Default.Version}";
+			VersionText.Text = $"{(global::PatentWaiter.Properties.Settings.Default.Name)} ver. {(global::PatentWaiter.Properties.Settings.Default.Version)}";
 		}
 
 		protected override void OnInitialized(EventArgs e)

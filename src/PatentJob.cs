@@ -28,7 +28,8 @@ namespace PatentWaiter
             Downloading = 0,
             Successful = 1,
             SuccessfulWarning = 2,
-            Error = 3
+            Error = 3,
+            WaitingForStart = 4
         }
 
         /// <summary>
@@ -122,6 +123,7 @@ namespace PatentWaiter
 
         public PatentJob(string rawPatentNumber) { 
             this.rawPatentNumber = rawPatentNumber;
+            this.statusValue = JobStatus.WaitingForStart;
             // Bound to the initial collection only; a collection assigned later through the Log
             // setter does not refresh LogTooltipString.
             this.logValue.CollectionChanged += (sender, args) =>
