@@ -29,7 +29,7 @@ namespace PatentWaiter
         }
 
 
-        private RestClient client = new RestClient("https://ops.epo.org/3.2");
+        private RestClient client = new RestClient(Properties.Settings.Default.OpsUrl);
 
         public static void Initialize() { 
             instance = new AuthenticationManager();
@@ -39,7 +39,7 @@ namespace PatentWaiter
         {
             // Replaces the field's client with one that sends key and secret as basic auth, which
             // the token request needs.
-            this.client = new RestClient(new RestClientOptions("https://ops.epo.org/3.2")
+            this.client = new RestClient(new RestClientOptions(Properties.Settings.Default.OpsUrl)
             {
                 Authenticator = new HttpBasicAuthenticator(AUTH_KEY, AUTH_SECRET)
             });

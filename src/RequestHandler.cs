@@ -24,7 +24,7 @@ namespace PatentWaiter
         private readonly RestClient client = new RestClient(WWW_API);
         private PatentJob job;
 
-        private static string WWW_API = "https://ops.epo.org/3.2";
+        private static string WWW_API => Properties.Settings.Default.OpsUrl;
         private static int MAX_TOKEN_UPDATE_TRIES = 3;
 
         private CancellationTokenSource downloadSource;

@@ -88,5 +88,17 @@ namespace PatentWaiter.Properties {
                 this["ExpertMode"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://ops.epo.org/3.2")]
+        public string OpsUrl {
+            get {
+                return ((string)(this["OpsUrl"]));
+            }
+            set {
+                this["OpsUrl"] = value;
+            }
+        }
     }
 }
