@@ -29,7 +29,7 @@ namespace PatentWaiter
 
         private UpdateManager()
         {
-            RestClientOptions options = new RestClientOptions($"https://updates.example/api")
+            RestClientOptions options = new RestClientOptions(Properties.Settings.Default.UpdateServerUrl)
             {
                 Timeout = TimeSpan.FromSeconds(30)
             };
@@ -70,8 +70,7 @@ namespace PatentWaiter
         /// </summary>
         public string GetLatestVersion()
         {
-            // A failed fetch returns null here, and reading .version from it throws at run time.
-            return GetLatestVersionData().version;
+            return GetLatestVersionData()?.version;
         }
 
         /// <summary>
