@@ -116,9 +116,9 @@ namespace PatentWaiter.Windows
             // year/serial format numbers
             MatchCollection epMatches2020 = Regex.Matches(text, @"(?<![A-Za-z0-9]{1,2} ?)[0-9]{4}/[0-9]{7}");
             patentNumbers.AddRange(epMatches2020.Cast<Match>().Select(m => "US " + PatentUtils.SanitizeInput(m.Value)));
-            // A seven-digit serial also contains a six-digit run, but the leading lookbehind stops
-            // the six-digit pattern from matching inside a seven-digit serial.
-            MatchCollection epMatches2010 = Regex.Matches(text, @"(?<![A-Za-z0-9]{1,2} ?)[0-9]{4}/[0-9]{6}");
+            // A seven-digit serial also contains a six-digit run; the trailing lookahead stops the
+            // six-digit pattern from matching inside a seven-digit serial.
+            MatchCollection epMatches2010 = Regex.Matches(text, @"(?<![A-Za-z0-9]{1,2} ?)[0-9]{4}/[0-9]{6}(?![0-9])");
             patentNumbers.AddRange(epMatches2010.Cast<Match>().Select(m => "WO " + PatentUtils.SanitizeInput(m.Value)));
 
             return patentNumbers.ToArray();
