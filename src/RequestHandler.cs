@@ -27,7 +27,8 @@ namespace PatentWaiter
         private static string WWW_API => Properties.Settings.Default.OpsUrl;
         private static int MAX_TOKEN_UPDATE_TRIES = 3;
 
-        private CancellationTokenSource downloadSource;
+        // One source for the handler's whole life, so an Abort also cancels every later page download.
+        private readonly CancellationTokenSource downloadSource = new CancellationTokenSource();
 
         /// <summary>
         /// Constructor for RequestHandler. Requires a patent job as parameter.
@@ -358,9 +359,6 @@ namespace PatentWaiter
                 kindCode = patent.KindCode;
             }
 
-            // use a cancellationToken as global avariable that way
-            // the operation can be cancelled by the user
-            downloadSource = new CancellationTokenSource();
             // One task per page; page i is stored at index i-1, which keeps the merged PDF in page
             // order.
             Task<RestResponse>[] tasks = new Task<RestResponse>[pageCount];
@@ -429,8 +427,8 @@ namespace PatentWaiter
         /// </summary>
         public void Abort()
         {
-            // Does nothing if no download has started yet.
-            downloadSource?.Cancel();
+            // Cancels the page download that is running, if any, and every one that comes after.
+            downloadSource.Cancel();
         }
 
         /// <summary>

@@ -101,7 +101,8 @@ namespace PatentWaiter.Tests
             ops.Server.PageDelay = TimeSpan.FromSeconds(3);
             int pagesBefore = ops.Server.PageRequests;
             var grabber = new PatentGrabber();
-            Task download = grabber.StartAsync("US2020012345A1");
+            // EP1000000 has kinds A1 and B1, so a download that goes on after Abort saves one of them.
+            Task download = grabber.StartAsync("EP1000000A1");
             PatentJob job = grabber.Jobs.Single();
             for (int i = 0; i < 200 && ops.Server.PageRequests == pagesBefore; i++)
             {
@@ -114,7 +115,8 @@ namespace PatentWaiter.Tests
             Assert.True(download.IsCompleted);
             Assert.Equal(PatentJob.JobStatus.Error, job.Status);
             Assert.Contains("Download was cancelled.", job.LogTooltipString);
-            Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "US_2020012345_A1.pdf")));
+            Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "EP_1000000_A1.pdf")));
+            Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "EP_1000000_B1.pdf")));
         }
     }
 }
