@@ -124,6 +124,8 @@ namespace PatentWaiter
         public PatentJob(string rawPatentNumber) { 
             this.rawPatentNumber = rawPatentNumber;
             this.statusValue = JobStatus.WaitingForStart;
+            // Made here, so an Abort before Start has run still reaches the handler.
+            this.handler = new RequestHandler(this);
             // Bound to the initial collection only; a collection assigned later through the Log
             // setter does not refresh LogTooltipString.
             this.logValue.CollectionChanged += (sender, args) =>
@@ -144,7 +146,6 @@ namespace PatentWaiter
         private void Start()
         {
             Status = JobStatus.Downloading;
-            this.handler = new RequestHandler(this);
 
             try
             {

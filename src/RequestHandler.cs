@@ -29,6 +29,7 @@ namespace PatentWaiter
 
         // One source for the handler's whole life, so an Abort also cancels every later page download.
         private readonly CancellationTokenSource downloadSource = new CancellationTokenSource();
+        private readonly object processedPagesLock = new object();
 
         /// <summary>
         /// Constructor for RequestHandler. Requires a patent job as parameter.
@@ -324,7 +325,13 @@ namespace PatentWaiter
             if (root.Type == JTokenType.Array)
             {
                 // we get an array of different documents which can be found for this patent number. we choose the FullDocument one
-                pageCount = int.Parse(root.Children().First(c => c["@desc"].ToString() == "FullDocument")["@number-of-pages"].ToString());
+                JToken fullDocument = root.Children().FirstOrDefault(c => c["@desc"].ToString() == "FullDocument");
+                if (fullDocument == null)
+                {
+                    // None of the documents is a full document, so there are no pages to download.
+                    return -1;
+                }
+                pageCount = int.Parse(fullDocument["@number-of-pages"].ToString());
             }
             else
             {
@@ -376,9 +383,15 @@ namespace PatentWaiter
                 request.AddHeader("Authorization", $"Bearer {AuthenticationManager.Instance.AccessToken}");
 
                 tasks[i - 1] = client.ExecuteAsync(request, downloadSource.Token);
-                // These continuations run on pool threads, so ProcessedPages may be updated from
-                // several threads at once.
-                tasks[i - 1].ContinueWith(t => job.ProcessedPages += 1);
+                // These continuations run on pool threads, so the lock keeps two pages finishing at
+                // once from losing a count.
+                tasks[i - 1].ContinueWith(t =>
+                {
+                    lock (processedPagesLock)
+                    {
+                        job.ProcessedPages += 1;
+                    }
+                });
             }
 
             // A cancelled request or a faulted task makes WaitAll throw an AggregateException.

@@ -101,8 +101,11 @@ namespace PatentWaiter.Windows
         {
             List<string> patentNumbers = new List<string>();
 
-            // Spaces are removed up front, so the optional spaces in the patterns below never
-            // match a space and numbers split by spaces are joined.
+            // Spaces are removed up front for the general pattern, so its optional spaces never
+            // match a space and numbers split by spaces are joined. The bare formats below are
+            // matched in the text as written, so a word before a number does not touch its digits;
+            // a two-letter code before one is left to the general pattern.
+            string writtenText = text;
             text = text.Replace(" ", "");
 
             // general numbers
@@ -110,15 +113,15 @@ namespace PatentWaiter.Windows
             patentNumbers.AddRange(generalMatches.Cast<Match>().Select(m => PatentUtils.SanitizeInput(m.Value)));
 
             // us format numbers
-            MatchCollection usMatches = Regex.Matches(text, @"(?<![A-Za-z0-9]{1,2} ?)[0-9]{1,2},[0-9]{3},[0-9]{3}");
+            MatchCollection usMatches = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{1,2},[0-9]{3},[0-9]{3}");
             patentNumbers.AddRange(usMatches.Cast<Match>().Select(m => "US " + PatentUtils.SanitizeInput(m.Value)));
 
             // year/serial format numbers
-            MatchCollection epMatches2020 = Regex.Matches(text, @"(?<![A-Za-z0-9]{1,2} ?)[0-9]{4}/[0-9]{7}");
+            MatchCollection epMatches2020 = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{4}/[0-9]{7}");
             patentNumbers.AddRange(epMatches2020.Cast<Match>().Select(m => "US " + PatentUtils.SanitizeInput(m.Value)));
             // A seven-digit serial also contains a six-digit run; the trailing lookahead stops the
             // six-digit pattern from matching inside a seven-digit serial.
-            MatchCollection epMatches2010 = Regex.Matches(text, @"(?<![A-Za-z0-9]{1,2} ?)[0-9]{4}/[0-9]{6}(?![0-9])");
+            MatchCollection epMatches2010 = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{4}/[0-9]{6}(?![0-9])");
             patentNumbers.AddRange(epMatches2010.Cast<Match>().Select(m => "WO " + PatentUtils.SanitizeInput(m.Value)));
 
             return patentNumbers.ToArray();

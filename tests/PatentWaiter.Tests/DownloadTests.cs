@@ -118,5 +118,18 @@ namespace PatentWaiter.Tests
             Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "EP_1000000_A1.pdf")));
             Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "EP_1000000_B1.pdf")));
         }
+
+        [Fact]
+        public async Task Abort_BeforeTheJobStarts_IsNotLost()
+        {
+            var job = new PatentJob("EP1000000A1");
+
+            job.Abort();
+            await job.StartAsync();
+
+            Assert.Equal(PatentJob.JobStatus.Error, job.Status);
+            Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "EP_1000000_A1.pdf")));
+            Assert.False(File.Exists(Path.Combine(ops.DownloadPath, "EP_1000000_B1.pdf")));
+        }
     }
 }
