@@ -44,12 +44,12 @@ namespace PatentWaiter
 		{
 			Application.Current.Resources["AppName"] = "Patent Waiter";
 			Title = "Patent Waiter";
-			VersionText.Text = $"{(global::PatentWaiter.Properties.Settings.Default.Name)} ver. {(global::PatentWaiter.Properties.Settings.Default.Version)}";
+			VersionText.Text = $"{Properties.Settings.Default.Name} ver. {Properties.Settings.Default.Version}";
 		}
 
 		protected override void OnInitialized(EventArgs e)
 		{
-			if (global::PatentWaiter.Properties.Settings.Default.EnableConsole)
+			if (Properties.Settings.Default.EnableConsole)
 			{
 				ConsoleManager.Show();
 			}
@@ -85,10 +85,10 @@ namespace PatentWaiter
 
 			// An empty path means the setting was never set; it falls back to the user's Downloads
 			// folder and is saved so this only happens once.
-			if (global::PatentWaiter.Properties.Settings.Default.PdfDownloadPath == "")
+			if (Properties.Settings.Default.PdfDownloadPath == "")
 			{
-				global::PatentWaiter.Properties.Settings.Default.PdfDownloadPath = Environment.ExpandEnvironmentVariables(@"%USERPROFILE%\Downloads");
-				global::PatentWaiter.Properties.Settings.Default.Save();
+				Properties.Settings.Default.PdfDownloadPath = Environment.ExpandEnvironmentVariables(@"%USERPROFILE%\Downloads");
+				Properties.Settings.Default.Save();
 			}
 		}
 
@@ -284,7 +284,7 @@ namespace PatentWaiter
 					// Both versions must have at least three dot-separated integer parts;
 					// int.Parse throws on anything else, and that exception stays inside the task.
 					int[] latestVersionNumbers = latestVersion.Split('.').Select(int.Parse).ToArray();
-					int[] currentVersionNumbers = global::PatentWaiter.Properties.Settings.Default.Version.Split('.').Select(int.Parse).ToArray();
+					int[] currentVersionNumbers = Properties.Settings.Default.Version.Split('.').Select(int.Parse).ToArray();
 					// Compares major, then minor, then patch; e.g. 2.1.0 is newer than 2.0.9, but
 					// 2.0.9 is not newer than 2.1.0.
 					if (latestVersionNumbers[0] > currentVersionNumbers[0] || (latestVersionNumbers[0] == currentVersionNumbers[0] && latestVersionNumbers[1] > currentVersionNumbers[1]) || (latestVersionNumbers[0] == currentVersionNumbers[0] && latestVersionNumbers[1] == currentVersionNumbers[1] && latestVersionNumbers[2] > currentVersionNumbers[2]))

@@ -163,7 +163,7 @@ namespace PatentWaiter
 
             // Expert mode skips number correction and every fallback, and downloads only the exact
             // kind entered.
-            if (PatentWaiter.Properties.Settings.Default.ExpertMode)
+            if (Properties.Settings.Default.ExpertMode)
             {
                 DownloadPatentRaw(PatentNumber);
             }

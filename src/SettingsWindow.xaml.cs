@@ -11,10 +11,10 @@ namespace PatentWaiter
 		{
 			InitializeComponent();
 
-			DownloadPathTextBox.Text = global::PatentWaiter.Properties.Settings.Default.PdfDownloadPath;
-			ConsoleCheckBox.IsChecked = global::PatentWaiter.Properties.Settings.Default.EnableConsole;
-			DebugModeCheckBox.IsChecked = global::PatentWaiter.Properties.Settings.Default.DebugMode;
-			ExpertModeCheckBox.IsChecked = global::PatentWaiter.Properties.Settings.Default.ExpertMode;
+			DownloadPathTextBox.Text = Properties.Settings.Default.PdfDownloadPath;
+			ConsoleCheckBox.IsChecked = Properties.Settings.Default.EnableConsole;
+			DebugModeCheckBox.IsChecked = Properties.Settings.Default.DebugMode;
+			ExpertModeCheckBox.IsChecked = Properties.Settings.Default.ExpertMode;
 		}
 
 		private void Discard_Click(object sender, RoutedEventArgs e)
@@ -30,7 +30,7 @@ namespace PatentWaiter
 		{
 			if (System.IO.Directory.Exists(DownloadPathTextBox.Text))
 			{
-				global::PatentWaiter.Properties.Settings.Default.PdfDownloadPath = DownloadPathTextBox.Text;
+				Properties.Settings.Default.PdfDownloadPath = DownloadPathTextBox.Text;
 			}
 			else
 			{
@@ -40,12 +40,12 @@ namespace PatentWaiter
 
 			// .Value is used on the assumption that these check boxes are two-state and therefore
 			// never null.
-			global::PatentWaiter.Properties.Settings.Default.EnableConsole = ConsoleCheckBox.IsChecked.Value;
-			global::PatentWaiter.Properties.Settings.Default.DebugMode = DebugModeCheckBox.IsChecked.Value;
-			global::PatentWaiter.Properties.Settings.Default.ExpertMode = ExpertModeCheckBox.IsChecked.Value;
-			global::PatentWaiter.Properties.Settings.Default.Save();
+			Properties.Settings.Default.EnableConsole = ConsoleCheckBox.IsChecked.Value;
+			Properties.Settings.Default.DebugMode = DebugModeCheckBox.IsChecked.Value;
+			Properties.Settings.Default.ExpertMode = ExpertModeCheckBox.IsChecked.Value;
+			Properties.Settings.Default.Save();
 
-			if (global::PatentWaiter.Properties.Settings.Default.EnableConsole)
+			if (Properties.Settings.Default.EnableConsole)
 			{
 				ConsoleManager.Show();
 			}

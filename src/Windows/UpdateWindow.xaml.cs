@@ -11,7 +11,7 @@ namespace PatentWaiter.Windows
         {
             InitializeComponent();
 
-            CurrentVersionText.Text = "Current version: " + global::PatentWaiter.Properties.Settings.Default.Version;
+            CurrentVersionText.Text = "Current version: " + Properties.Settings.Default.Version;
             // Both are null when the update server cannot be reached.
             LatestVersionText.Text = "Latest version: " + (UpdateManager.Instance.GetLatestVersion() ?? "unknown");
             ChangelogTextBox.Text = UpdateManager.Instance.GetLatestVersionChangelog() ?? "";
