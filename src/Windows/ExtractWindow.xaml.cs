@@ -117,12 +117,12 @@ namespace PatentWaiter.Windows
             patentNumbers.AddRange(usMatches.Cast<Match>().Select(m => "US " + PatentUtils.SanitizeInput(m.Value)));
 
             // year/serial format numbers
-            MatchCollection epMatches2020 = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{4}/[0-9]{7}");
-            patentNumbers.AddRange(epMatches2020.Cast<Match>().Select(m => "US " + PatentUtils.SanitizeInput(m.Value)));
+            MatchCollection usYearSerialMatches = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{4}/[0-9]{7}");
+            patentNumbers.AddRange(usYearSerialMatches.Cast<Match>().Select(m => "US " + PatentUtils.SanitizeInput(m.Value)));
             // A seven-digit serial also contains a six-digit run; the trailing lookahead stops the
             // six-digit pattern from matching inside a seven-digit serial.
-            MatchCollection epMatches2010 = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{4}/[0-9]{6}(?![0-9])");
-            patentNumbers.AddRange(epMatches2010.Cast<Match>().Select(m => "WO " + PatentUtils.SanitizeInput(m.Value)));
+            MatchCollection woYearSerialMatches = Regex.Matches(writtenText, @"(?<![A-Za-z0-9]|\b[A-Za-z]{2} ?)[0-9]{4}/[0-9]{6}(?![0-9])");
+            patentNumbers.AddRange(woYearSerialMatches.Cast<Match>().Select(m => "WO " + PatentUtils.SanitizeInput(m.Value)));
 
             return patentNumbers.ToArray();
         }
