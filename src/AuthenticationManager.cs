@@ -29,7 +29,7 @@ namespace PatentWaiter
         }
 
 
-        private RestClient client = new RestClient(Properties.Settings.Default.OpsUrl);
+        private RestClient client;
 
         public static void Initialize() { 
             instance = new AuthenticationManager();
@@ -37,8 +37,7 @@ namespace PatentWaiter
 
         private AuthenticationManager() 
         {
-            // Replaces the field's client with one that sends key and secret as basic auth, which
-            // the token request needs.
+            // The client sends key and secret as basic auth, which the token request needs.
             this.client = new RestClient(new RestClientOptions(Properties.Settings.Default.OpsUrl)
             {
                 Authenticator = new HttpBasicAuthenticator(AUTH_KEY, AUTH_SECRET)

@@ -152,7 +152,7 @@ namespace PatentWaiter
 			{
 				Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action) (() =>
 				{       
-					TaskbarItemInfo.ProgressValue = (double)processedSum / (double)sumPages;
+					TaskbarItemInfo.ProgressValue = (double)processedSum / sumPages;
 				}));
 			}
 

@@ -116,7 +116,7 @@ namespace PatentWaiter
                 return false;
             }
 
-            return obj is PatentNumber && Equals((PatentNumber) obj);
+            return obj is PatentNumber other && Equals(other);
         }
         public override int GetHashCode()
         {

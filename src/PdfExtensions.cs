@@ -18,9 +18,8 @@ namespace PatentWaiter
 
         public static IEnumerable<string> ExtractText(this CObject cObject)
         {
-            if (cObject is COperator)
+            if (cObject is COperator cOperator)
             {
-                var cOperator = cObject as COperator;
                 if (cOperator.OpCode.Name == OpCodeName.Tj.ToString() ||
                     cOperator.OpCode.Name == OpCodeName.TJ.ToString())
                 {
@@ -31,16 +30,14 @@ namespace PatentWaiter
                             yield return txt;
                 }
             }
-            else if (cObject is CSequence)
+            else if (cObject is CSequence cSequence)
             {
-                var cSequence = cObject as CSequence;
                 foreach (var element in cSequence)
                     foreach (var txt in ExtractText(element))
                         yield return txt;
             }
-            else if (cObject is CString)
+            else if (cObject is CString cString)
             {
-                var cString = cObject as CString;
                 // The value as stored in the stream; no font encoding is applied.
                 yield return cString.Value;
             }
