@@ -9,13 +9,11 @@ namespace PatentWaiter
     public class UpdateManager
     {
 
-        /// <summary>
-        /// Not guarded by a lock, so first use from two threads could create two instances.
-        /// </summary>
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Singleton implementation.
+        /// Not guarded by a lock, so first use from two threads could create two instances.
         /// </summary>
         public static UpdateManager Instance => instance ?? (instance = new UpdateManager());
 
@@ -49,8 +47,7 @@ namespace PatentWaiter
                 RestResponse response = client.Execute(request);
                 if (response.IsSuccessful)
                 {
-                    var o = JObject.Parse(response.Content);
-                    latestVersionData = o;
+                    latestVersionData = JObject.Parse(response.Content);
                     return latestVersionData;
                 }
                 else
