@@ -1,8 +1,4 @@
-using System;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
-using NLog;
 using RestSharp;
 using RestSharp.Authenticators;
 

@@ -5,16 +5,13 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
-using PatentWaiter.Properties;
 using NLog;
 using PatentWaiter.Windows;
-using System.Collections.Generic;
 
 namespace PatentWaiter
 {

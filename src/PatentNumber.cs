@@ -1,6 +1,4 @@
-using Microsoft.Win32.SafeHandles;
 using System;
-using System.Linq;
 
 namespace PatentWaiter
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Forms;
-using PatentWaiter.Properties;
 using MessageBox = System.Windows.MessageBox;
 
 namespace PatentWaiter

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using MessageBox = System.Windows.MessageBox;
 
 namespace PatentWaiter.Windows
 {
