@@ -79,11 +79,11 @@ namespace PatentWaiter
             // The kind is the trailing letter and at most one more character. "…14A1" gives "A1"
             // because the second-to-last character is a letter, and "…67B" gives "B". With no
             // letter in the last two places the kind is empty.
-            bool char1 = char.IsLetter(str[str.Length - 1]);
-            bool char2 = char.IsLetter(str[str.Length - 2]);
-            var char_found = char1 || char2;
+            bool lastIsLetter = char.IsLetter(str[str.Length - 1]);
+            bool secondLastIsLetter = char.IsLetter(str[str.Length - 2]);
+            var char_found = lastIsLetter || secondLastIsLetter;
 
-            int fromLast = char_found ? ((char1 && !char2) ? 1 : 2) : 0;
+            int fromLast = char_found ? ((lastIsLetter && !secondLastIsLetter) ? 1 : 2) : 0;
 
             // The country code is always the first two characters; it is not validated here.
             var pn = new PatentNumber

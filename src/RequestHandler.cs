@@ -141,9 +141,9 @@ namespace PatentWaiter
             if (root.Type == JTokenType.Array)
             {
                 // look in the array for the WO number to get to the current version
-                foreach (JToken o2 in root)
+                foreach (JToken entry in root)
                 {
-                    string actualPatentNumber = o2["publication-reference"]["document-id"]["doc-number"]["$"].ToString();
+                    string actualPatentNumber = entry["publication-reference"]["document-id"]["doc-number"]["$"].ToString();
                     if (actualPatentNumber.StartsWith("WO"))
                     {
                         woNumber = PatentNumber.FromString(actualPatentNumber);
